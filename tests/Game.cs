@@ -1,0 +1,55 @@
+// Loads the plugin once per test run and puts the stand-in scene and the settings back before each test.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BepInEx.Configuration;
+using TruckItemTerminal;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class Game
+{
+    internal static readonly StringBuilder Log = new StringBuilder();
+    internal static readonly string BootLog;
+    internal static readonly string ConfigFile;
+
+    static Game()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "tit-tests-" + Environment.ProcessId);
+        ConfigFile = Path.Combine(dir, Plugin.Guid + ".cfg");
+        if (File.Exists(ConfigFile)) File.Delete(ConfigFile);
+        Console.SetOut(new StringWriter(Log));
+        Start.Boot(dir);
+        BootLog = Log.ToString();
+    }
+
+    protected Game()
+    {
+        TruckLevel.Reset();
+        foreach (var f in typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+            if (f.GetValue(null) is ConfigEntryBase e) e.BoxedValue = e.DefaultValue;
+        Plugin.Loadout.Clear();
+        Plugin.ShopLimits.Clear();
+        TerminalUi.Close();
+        BepInEx.UnityInput.State.Held.Clear();
+        PlayerLoop.Frame();
+        Log.Clear();
+    }
+
+    /// <summary>Runs typed commands of the start.</summary>
+    protected static void Run(params string[] lines)
+    {
+        foreach (var line in lines) Start.Run(line);
+    }
+
+    protected static string[] Labels() => GUI.Labels.Select(l => l.Value).ToArray();
+
+    protected static string[] Live() =>
+        UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Select(a => a.item.name).ToArray();
+
+    protected static int Count(string key) => Live().Count(k => k == key);
+}
