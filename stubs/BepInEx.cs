@@ -171,8 +171,13 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        private readonly Dictionary<string, string> stored;
 
-        public ConfigFile(string path) { ConfigFilePath = path; }
+        public ConfigFile(string path)
+        {
+            ConfigFilePath = path;
+            stored = Read();
+        }
         public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
@@ -181,8 +186,8 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, DefaultValue = defaultValue, Description = description };
-            var stored = Read().TryGetValue(section + "\n" + key, out var text) ? text : null;
-            entry.BoxedValue = stored != null && TryParse(stored, typeof(T), out var parsed) ? parsed : defaultValue;
+            entry.BoxedValue = stored.TryGetValue(section + "\n" + key, out var text) && TryParse(text, typeof(T), out var parsed)
+                ? parsed : defaultValue;
             entry.file = this;
             entries.Add(entry);
             Save();
@@ -228,7 +233,7 @@ namespace BepInEx.Configuration
                 foreach (var e in group)
                 {
                     lines.Add("## " + e.Description.Description);
-                    lines.Add(e.Key + " = " + Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture));
+                    lines.Add(e.Key + " = " + (e.BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture)));
                     lines.Add("");
                 }
             }

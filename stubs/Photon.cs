@@ -76,6 +76,8 @@ namespace REPOLib.Modules
         private static readonly Dictionary<string, NetworkedEvent> events = new Dictionary<string, NetworkedEvent>();
         private static readonly Queue<(string name, int target, EventData data)> queue = new Queue<(string, int, EventData)>();
         private readonly Action<EventData> handler;
+        /// <summary>Actors that do not run the plugin: events to them are lost.</summary>
+        public static readonly HashSet<int> Without = new HashSet<int>();
 
         public NetworkedEvent(string name, Action<EventData> eventAction)
         {
@@ -101,6 +103,7 @@ namespace REPOLib.Modules
             while (queue.Count > 0)
             {
                 var (name, target, data) = queue.Dequeue();
+                if (Without.Contains(target)) continue;
                 PhotonNetwork.LocalPlayer = new Player(target);
                 events[name].handler(data);
             }

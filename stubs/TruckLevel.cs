@@ -110,7 +110,8 @@ public static class TruckLevel
         StatsManager.instance.itemsPurchased.Clear();
         ItemManager.instance.spawnedItems.Clear();
         SemiFunc.TextInputActive = false;
-        Photon.Pun.PhotonNetwork.LocalPlayer = Photon.Pun.PhotonNetwork.MasterClient;
+        Photon.Pun.PhotonNetwork.LocalPlayer = Photon.Pun.PhotonNetwork.MasterClient = new Photon.Realtime.Player(1);
+        REPOLib.Modules.NetworkedEvent.Without.Clear();
         Photon.Pun.PhotonNetwork.CurrentRoom = new Photon.Realtime.Room();
     }
 
@@ -166,6 +167,8 @@ public static class TruckLevel
         GameDirector.instance.currentState = GameDirector.gameState.Main;
         LevelGenerator.Instance = new GameObject("Level Generator").AddComponent<LevelGenerator>();
         LevelGenerator.Instance.Level = run.levelCurrent;
+        // One frame while the level is still generating, as in the game, before anything spawns.
+        PlayerLoop.Frame();
         LevelGenerator.Instance.Generated = true;
         if (kind == "shop") ShopManager.instance.ShopFill();
         else ItemManager.instance.LevelStart();

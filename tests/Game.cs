@@ -46,6 +46,15 @@ public abstract class Game
         foreach (var line in lines) Start.Run(line);
     }
 
+    /// <summary>Loads the truck, lets the terminal be placed and the fill-up run, then opens the panel at the terminal.</summary>
+    protected static void OpenIn(string kind)
+    {
+        Run(kind, "wait 3", "look terminal", "key F", "wait 0.1");
+    }
+
+    /// <summary>The footer's message, without its "> ".</summary>
+    protected static string Message() => Labels().FirstOrDefault(l => l.StartsWith("> "))?.Substring(2);
+
     protected static string[] Labels() => GUI.Labels.Select(l => l.Value).ToArray();
 
     protected static string[] Live() =>
