@@ -35,7 +35,11 @@ public abstract class Game
         Plugin.Loadout.Clear();
         Plugin.ShopLimits.Clear();
         TerminalUi.Close();
+        // The panel remembers its tab and page between openings.
+        typeof(TerminalUi).GetField("category", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
+        typeof(TerminalUi).GetField("shopPage", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         BepInEx.UnityInput.State.Held.Clear();
+        BepInEx.UnityInput.State.MouseHeld = false;
         PlayerLoop.Frame();
         Log.Clear();
     }
