@@ -56,6 +56,7 @@ public static class Start
                 for (var i = 0; i < Mathf.RoundToInt(F(words[1]) / PlayerLoop.Step); i++) PlayerLoop.Frame();
                 break;
             case "look":
+                if (Screen() == null) { Console.WriteLine("no terminal here yet"); break; }
                 var root = Screen().transform.parent;
                 var eye = root.position + root.forward * 1.2f;
                 TruckLevel.MovePlayer(eye - Vector3.up * 1.6f, Quaternion.LookRotation(-root.forward).eulerAngles.y);
