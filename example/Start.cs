@@ -29,7 +29,7 @@ public static class Start
     }
 
     /// <summary>The text mesh on the terminal model, null while there is no model.</summary>
-    private static TMPro.TextMeshPro Screen() =>
+    public static TMPro.TextMeshPro Screen() =>
         UnityEngine.Object.FindObjectsByType<TMPro.TextMeshPro>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == "Bildschirm");
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -56,8 +56,9 @@ public static class Start
                 for (var i = 0; i < Mathf.RoundToInt(F(words[1]) / PlayerLoop.Step); i++) PlayerLoop.Frame();
                 break;
             case "look":
-                if (Screen() == null) { Console.WriteLine("no terminal here yet"); break; }
-                var root = Screen().transform.parent;
+                var shown = Screen();
+                if (shown == null) { Console.WriteLine("no terminal here yet"); break; }
+                var root = shown.transform.parent;
                 var eye = root.position + root.forward * 1.2f;
                 TruckLevel.MovePlayer(eye - Vector3.up * 1.6f, Quaternion.LookRotation(-root.forward).eulerAngles.y);
                 PlayerLoop.Frame();

@@ -35,10 +35,11 @@ public class EquipmentTests : Game
 
         Plugin.RemoveLimit.Value = true;
         var plugin = Chainloader.PluginInfos[Plugin.Guid].Instance;
+        var start = typeof(Plugin).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         Chainloader.PluginInfos["HeroHanex.NoItemSpawnLimit"] = new BepInEx.PluginInfo();
         try
         {
-            typeof(Plugin).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(plugin, null);
+            start.Invoke(plugin, null);
             Run("level");
             Assert.Contains("NoItemSpawnLimit ist ebenfalls aktiv", Log.ToString());
             // Three small slots: the three grenades take them all, no mine is left a slot.
@@ -48,7 +49,7 @@ public class EquipmentTests : Game
         finally
         {
             Chainloader.PluginInfos.Remove("HeroHanex.NoItemSpawnLimit");
-            typeof(Plugin).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(plugin, null);
+            start.Invoke(plugin, null);
         }
     }
 
@@ -129,8 +130,8 @@ public class EquipmentTests : Game
         Run("buy Item Gun Handgun 2", "buy Item Grenade Explosive 2");
         OpenIn("level");
         var gun = Of("Item Gun Handgun")[0].GetComponent<ItemAttributes>();
-        var name = (string)typeof(ItemAttributes).GetField("instanceName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(gun);
-        var taken = (List<string>)typeof(StatsManager).GetField("takenItemNames", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(StatsManager.instance);
+        var name = Priv.Get<string>(Priv.InstanceName, gun);
+        var taken = Priv.Get<List<string>>(Priv.TakenNames, StatsManager.instance);
         Run("hold LeftShift", "click - 3", "release LeftShift", "wait 0.1");
         Assert.Equal("2 items stored", Message());
         Assert.Equal(0, Count("Item Gun Handgun"));

@@ -64,12 +64,8 @@ public abstract class Game
     protected static string[] Live() =>
         UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Select(a => a.item.name).ToArray();
 
-    /// <summary>The text mesh on the terminal model, null while there is none.</summary>
-    protected static TMPro.TextMeshPro Screen() => UnityEngine.Object.FindObjectsByType<TMPro.TextMeshPro>(FindObjectsSortMode.None)
-        .FirstOrDefault(t => t.name == "Bildschirm");
-
     /// <summary>The terminal model's root, null while there is none.</summary>
-    protected static Transform Model() => Screen()?.transform.parent;
+    protected static Transform Model() => Start.Screen()?.transform.parent;
 
     protected static int Count(string key) => Live().Count(k => k == key);
 }

@@ -20,12 +20,12 @@ public class TerminalTests : Game
         Assert.EndsWith(",0", pose);
         Assert.Contains("Terminal aufgestellt: " + pose, Log.ToString());
         Assert.False(Standing(Model()));
-        var text = Screen().text;
+        var text = Start.Screen().text;
         Assert.Contains("ITEM-TERMINAL", text);
         Assert.Contains("2 deployed", text);
         Assert.Contains("[F]", text);
         Run("shop", "wait 2");
-        Assert.Contains("SHOP", Screen().text);
+        Assert.Contains("SHOP", Start.Screen().text);
     }
 
     [Fact]
@@ -131,11 +131,10 @@ public class TerminalTests : Game
         Run("key F");
         Assert.False(TerminalUi.IsOpen);
         SemiFunc.TextInputActive = false;
-        var page = typeof(MenuManager).GetField("currentMenuPage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        page.SetValue(MenuManager.instance, new GameObject("Menu").AddComponent<MenuPage>());
+        Priv.MenuPage.SetValue(MenuManager.instance, new GameObject("Menu").AddComponent<MenuPage>());
         Run("key F");
         Assert.False(TerminalUi.IsOpen);
-        page.SetValue(MenuManager.instance, null);
+        Priv.MenuPage.SetValue(MenuManager.instance, null);
 
         Run("at 0 0 -2 180", "key F");
         Assert.False(TerminalUi.IsOpen);
