@@ -315,28 +315,28 @@ namespace TruckItemTerminal {
 		/// </summary>
 		internal static int[] Handle(int op, string key, int value) {
 			switch (op) {
-				case 1: {
-					if (!SpawnScene || !LevelRunning) return Result(5, 0);
+				case Op.Live: {
+					if (!SpawnScene || !LevelRunning) return Result(Msg.WrongPlace, 0);
 					return value > 0 ? Spawn(key, value) : Stow(key, -value);
 				}
-				case 3: {
-					if (!SpawnScene || !LevelRunning) return Result(5, 0);
+				case Op.SpawnAll: {
+					if (!SpawnScene || !LevelRunning) return Result(Msg.WrongPlace, 0);
 					return Spawn(null, int.MaxValue);
 				}
-				case 4: {
-					if (!SpawnScene || !LevelRunning) return Result(5, 0);
+				case Op.StowAll: {
+					if (!SpawnScene || !LevelRunning) return Result(Msg.WrongPlace, 0);
 					return Stow(null, int.MaxValue);
 				}
-				case 2: {
+				case Op.Target: {
 					// Op 2 sets the loadout for one owned key; a value at or above the owned count
 					// is stored as -1, e.g. owned 3 and value 5 stores -1.
 					int owned = Value(OwnedItems(), key ?? "");
-					if (owned <= 0) return Result(3, 0);
+					if (owned <= 0) return Result(Msg.Nothing, 0);
 					Plugin.Loadout.Set(key, value >= owned ? -1 : value);
-					return Result(0, 0);
+					return Result(Msg.None, 0);
 				}
-				case 5: {
-					if (!SpawnScene) return Result(5, 0);
+				case Op.TargetFromLive: {
+					if (!SpawnScene) return Result(Msg.WrongPlace, 0);
 					// Op 5 stores the current live counts as the loadout, with -1 where live
 					// already covers the owned count; carts are skipped in the lobby.
 					Dictionary<string, int> live = CountLive();
@@ -349,23 +349,23 @@ namespace TruckItemTerminal {
 						d[pair.Key] = now >= pair.Value ? -1 : now;
 					}
 					Plugin.Loadout.SetMany(d);
-					return Result(7, 0);
+					return Result(Msg.Saved, 0);
 				}
-				case 6:
+				case Op.TargetAll:
 					Plugin.Loadout.Clear();
-					return Result(7, 0);
+					return Result(Msg.Saved, 0);
 				// Op 7 sets every owned key to a loadout of 0.
-				case 7: {
+				case Op.TargetNone: {
 					var d = new Dictionary<string, int>();
 					foreach (KeyValuePair<string, int> pair in OwnedItems()) d[pair.Key] = 0;
 					Plugin.Loadout.SetMany(d);
-					return Result(7, 0);
+					return Result(Msg.Saved, 0);
 				}
-				case 8:
+				case Op.Destination:
 					Plugin.PreferCart.Value = value != 0;
-					return Result(0, 0);
+					return Result(Msg.None, 0);
 			}
-			return Result(0, 0);
+			return Result(Msg.None, 0);
 		}
 
 		private static int[] Result(int code, int n) {
@@ -391,7 +391,7 @@ namespace TruckItemTerminal {
 					n++;
 				}
 			}
-			return n == 0 ? Result(3, 0) : Result(1, n);
+			return n == 0 ? Result(Msg.Nothing, 0) : Result(Msg.Spawning, n);
 		}
 
 		private static void Enqueue(string key, Item item) {
@@ -436,8 +436,8 @@ namespace TruckItemTerminal {
 			// With something stowed, code 4 reports busy pieces only when key is null; otherwise
 			// code 2 comes with the count. With nothing stowed, code 4 is returned if any piece
 			// was busy, else code 3.
-			if (n > 0) return busy > 0 && key == null ? Result(4, busy) : Result(2, n);
-			return busy > 0 ? Result(4, busy) : Result(3, 0);
+			if (n > 0) return busy > 0 && key == null ? Result(Msg.Kept, busy) : Result(Msg.Stowed, n);
+			return busy > 0 ? Result(Msg.Kept, busy) : Result(Msg.Nothing, 0);
 		}
 
 		private static bool IsCart(ItemAttributes a) {

@@ -47,12 +47,12 @@ namespace TruckItemTerminal {
 				int op = (int)d[0];
 				int[] reply = new int[2];
 				// Op 0 fragt nur den Zustand ab.
-				if (op != 0) {
+				if (op != Op.State) {
 					// Value is clamped to -999..999 before Host.Handle; when clients may not use
 					// the terminal, the reply carries code 6 and nothing changes.
 					reply = Plugin.ClientsMayUse.Value
 						? Host.Handle(op, (string)d[1], Mathf.Clamp((int)d[2], -999, 999))
-						: new[] { 6, 0 };
+						: new[] { Msg.ReadOnly, 0 };
 				}
 				Reply(data.Sender, reply);
 			}
@@ -107,7 +107,7 @@ namespace TruckItemTerminal {
 				Remote = r;
 				RemoteTime = Time.unscaledTime;
 				// A zero result code shows no message, which covers op 0 state queries.
-				if (meta.Length > 5 && meta[4] != 0) TerminalUi.ShowMessage(meta[4], meta[5]);
+				if (meta.Length > 5 && meta[4] != Msg.None) TerminalUi.ShowMessage(meta[4], meta[5]);
 			}
 			catch (System.Exception e) { Plugin.LogLimited("OnState", e); }
 		}

@@ -193,7 +193,7 @@ internal static class TerminalUi {
             // comes sooner.
             if (Time.unscaledTime >= nextPoll) {
                 nextPoll = Time.unscaledTime + 0.5f;
-                Net.Send(0, null, 0);
+                Net.Send(Op.State, null, 0);
             }
 
             // A reply stamped before the panel opened is ignored, so stale data from an earlier
@@ -287,32 +287,32 @@ internal static class TerminalUi {
     /// </summary>
     internal static void ShowMessage(int code, int n) {
         switch (code) {
-            case 1:
+            case Msg.Spawning:
                 message = n + (n == 1
                     ? Plugin.L(" Item wird gespawnt", " item spawning")
                     : Plugin.L(" Items werden gespawnt", " items spawning"));
                 break;
-            case 2:
+            case Msg.Stowed:
                 message = n + (n == 1
                     ? Plugin.L(" Item eingelagert", " item stored")
                     : Plugin.L(" Items eingelagert", " items stored"));
                 break;
-            case 3:
+            case Msg.Nothing:
                 message = Plugin.L("Dafür ist nichts mehr da", "Nothing left for that");
                 break;
-            case 4:
+            case Msg.Kept:
                 message = n + Plugin.L(" draußen geblieben: gehalten, ausgerüstet oder beladen",
                     " stayed out: held, equipped or loaded");
                 break;
-            case 5:
+            case Msg.WrongPlace:
                 message = Plugin.L("Spawnen geht nur im Level und im Truck dazwischen",
                     "Spawning only works in levels and in the truck between them");
                 break;
-            case 6:
+            case Msg.ReadOnly:
                 message = Plugin.L("Der Host erlaubt Mitspielern nur das Ansehen",
                     "The host only allows viewing");
                 break;
-            case 7:
+            case Msg.Saved:
                 message = Plugin.L("Startauswahl gespeichert", "Start selection saved");
                 break;
             default:
@@ -581,11 +581,11 @@ internal static class TerminalUi {
                 // Shift sends ±999, which asks for as many as possible in one request, in place of
                 // a single step.
                 if (Button(new Rect(585f, y + 2f, 34f, 26f), "-", allowed && row.Live > 0)) {
-                    Net.Send(1, row.Key, shift ? -999 : -1);
+                    Net.Send(Op.Live, row.Key, shift ? -999 : -1);
                 }
 
                 if (Button(new Rect(681f, y + 2f, 34f, 26f), "+", allowed && row.Live < row.Owned)) {
-                    Net.Send(1, row.Key, shift ? 999 : 1);
+                    Net.Send(Op.Live, row.Key, shift ? 999 : 1);
                 }
             } else {
                 Label(new Rect(560f, y, 180f, RowH), "–", Dim, 16, TextAnchor.MiddleCenter);
@@ -599,43 +599,43 @@ internal static class TerminalUi {
             if (Button(new Rect(840f - 35f, y + 2f, 34f, 26f), "-", allowed && target > 0)) {
                 // Shift with "-" sends 0 and shift with "+" sends 999. Zeroing nextPoll lets a
                 // client see the result on its next Tick.
-                Net.Send(2, row.Key, shift ? 0 : target - 1);
+                Net.Send(Op.Target, row.Key, shift ? 0 : target - 1);
                 nextPoll = 0f;
             }
 
             if (Button(new Rect(921f, y + 2f, 34f, 26f), "+", allowed && target < row.Owned)) {
-                Net.Send(2, row.Key, shift ? 999 : target + 1);
+                Net.Send(Op.Target, row.Key, shift ? 999 : target + 1);
                 nextPoll = 0f;
             }
         }
 
         float by = 550f;
         if (Button(new Rect(20f, by, 160f, 32f), Plugin.L("Alles spawnen", "Spawn all"), allowed && snap.CanSpawn)) {
-            Net.Send(3, null, 0);
+            Net.Send(Op.SpawnAll, null, 0);
         }
 
         if (Button(new Rect(188f, by, 160f, 32f), Plugin.L("Alles einlagern", "Store all"), allowed && snap.CanSpawn)) {
-            Net.Send(4, null, 0);
+            Net.Send(Op.StowAll, null, 0);
         }
 
         if (Button(new Rect(356f, by, 190f, 32f),
                 Plugin.L("Ablage: ", "Drop: ") + (snap.ToCart ? "C.A.R.T." : Plugin.L("Truck-Boden", "truck floor")), allowed)) {
             // Sends the opposite of the current drop setting: 1 when items go to the truck floor,
             // 0 when they go to the C.A.R.T.
-            Net.Send(8, null, snap.ToCart ? 0 : 1);
+            Net.Send(Op.Destination, null, snap.ToCart ? 0 : 1);
             nextPoll = nextSnapshot = 0f;
         }
 
         if (Button(new Rect(590f, by, 190f, 32f), Plugin.L("Start = wie jetzt", "Start = as now"), allowed && snap.CanSpawn)) {
-            Net.Send(5, null, 0);
+            Net.Send(Op.TargetFromLive, null, 0);
         }
 
         if (Button(new Rect(788f, by, 112f, 32f), Plugin.L("Start: alle", "Start: all"), allowed)) {
-            Net.Send(6, null, 0);
+            Net.Send(Op.TargetAll, null, 0);
         }
 
         if (Button(new Rect(908f, by, 112f, 32f), Plugin.L("Start: keine", "Start: none"), allowed)) {
-            Net.Send(7, null, 0);
+            Net.Send(Op.TargetNone, null, 0);
         }
 
         // The footer hint shows the queue count first, then the view-only note, then the Shift
