@@ -40,7 +40,7 @@ namespace TruckItemTerminal {
 
 		private static void OnRequest(EventData data) {
 			try {
-				if (!Plugin.SemiFuncReady() || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+				if (!Plugin.ManagersReady() || !SemiFunc.IsMasterClientOrSingleplayer()) return;
 				object[] d = data.CustomData as object[];
 				// Drops any payload that is not shaped as int, string, int.
 				if (d == null || d.Length < 3 || !(d[0] is int) || !(d[1] is string) || !(d[2] is int)) return;

@@ -166,7 +166,7 @@ public class Plugin : BaseUnityPlugin
         {
             // The four manager checks come first so the master-client query runs only once the
             // game is set up.
-            if (SemiFuncReady() && SemiFunc.IsMasterClientOrSingleplayer())
+            if (ManagersReady() && SemiFunc.IsMasterClientOrSingleplayer())
             {
                 Host.Tick();
             }
@@ -202,7 +202,7 @@ public class Plugin : BaseUnityPlugin
         }
     }
 
-    internal static bool SemiFuncReady()
+    internal static bool ManagersReady()
     {
         // Unity's bool conversion is false for both null and destroyed objects, so each manager
         // must be alive.

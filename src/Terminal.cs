@@ -48,7 +48,7 @@ namespace TruckItemTerminal
 
         internal static void Tick()
         {
-            if (!Plugin.SemiFuncReady()) return;
+            if (!Plugin.ManagersReady()) return;
             // A new LevelGenerator means a new scene, so the old model is destroyed and placement
             // starts over.
             if (!ReferenceEquals(level, LevelGenerator.Instance))

@@ -122,7 +122,7 @@ internal static class TerminalUi {
     /// key; when open, it checks whether to close, blocks input and refreshes data.
     /// </summary>
     internal static void Tick() {
-        if (!Plugin.SemiFuncReady()) {
+        if (!Plugin.ManagersReady()) {
             if (IsOpen) {
                 Close();
             }
@@ -329,7 +329,7 @@ internal static class TerminalUi {
     internal static void Draw() {
         // IMGUI entry point; it may run several times per frame and draws either the prompt or the
         // full panel.
-        if (!Plugin.SemiFuncReady()) {
+        if (!Plugin.ManagersReady()) {
             return;
         }
 
