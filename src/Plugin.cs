@@ -668,7 +668,7 @@ internal static class ShopRules
         int extra = 0;
         foreach (var pair in counts)
         {
-            int wanted = Plugin.ShopLimits.Get(((Object)pair.Key).name);
+            int wanted = Plugin.ShopLimits.Get(pair.Key.name);
             // Each item adds its raise over the game limit, capped by its copies. For example, 4
             // copies, game limit 1 and wish 3 add min(2,4)=2. An unlisted item gives -1 minus the
             // limit, clamped to 0.
@@ -687,7 +687,7 @@ internal static class ShopRules
         var preferred = new List<Item>();
         for (int i = 0; i < pool.Count; i++)
         {
-            bool raised = pool[i] && Plugin.ShopLimits.Get(((Object)pool[i]).name) > VanillaLimit(pool[i]);
+            bool raised = pool[i] && Plugin.ShopLimits.Get(pool[i].name) > VanillaLimit(pool[i]);
             (raised ? preferred : others).Add(pool[i]);
         }
         if (preferred.Count == 0)

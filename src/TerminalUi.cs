@@ -659,7 +659,7 @@ internal static class TerminalUi {
 
         // Slot quotas use -1 for "default". The crystal default is given only as the range text
         // "4-5", which QuotaBox cannot parse and treats as 5.
-        QuotaBox(0, Plugin.L("Items", "Items"), Plugin.QuotaItems, ShopRules.VanillaQuota(0).ToString());
+        QuotaBox(0, "Items", Plugin.QuotaItems, ShopRules.VanillaQuota(0).ToString());
         QuotaBox(1, "Power Crystals", Plugin.QuotaCrystals, "4-5");
         QuotaBox(2, "Upgrades", Plugin.QuotaUpgrades, ShopRules.VanillaQuota(1).ToString());
         QuotaBox(3, "Health Packs", Plugin.QuotaHealth, ShopRules.VanillaQuota(2).ToString());
