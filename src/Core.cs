@@ -421,8 +421,8 @@ namespace TruckItemTerminal {
 			live.Sort((a, b) => {
 				// Carts come last so items inside them can be removed first, because CanStow
 				// refuses a cart that holds items not marked dying.
-				bool wa = IsCart(a), wb = IsCart(b);
-				if (wa != wb) return wa ? 1 : -1;
+				bool cartA = IsCart(a), cartB = IsCart(b);
+				if (cartA != cartB) return cartA ? 1 : -1;
 				return (a.transform.position - home).sqrMagnitude
 					.CompareTo((b.transform.position - home).sqrMagnitude);
 			});

@@ -750,8 +750,8 @@ internal static class ShopRules
             have.TryGetValue(pair.Key, out int h);
             fillable += Mathf.Min(pair.Value, h);
         }
-        // Continuing that example, a quota of 14 with 12 pool items needs min(14,12)-10 = 2 new
-        // slots.
+        // For example, a quota of 14 with 12 pool items and 10 fillable needs min(14,12)-10 = 2
+        // new slots.
         int needed = Mathf.Min(quota, pool.Count) - fillable;
 
         // Walks from the end of the pool, where Prefer put raised items. Only item types with
@@ -839,11 +839,11 @@ internal static class ShopRules
 
                 for (int dir = 0; dir < 8; dir++)
                 {
-                    Vector3 normal = anchor.eulerAngles + new Vector3(0f, dir * 45f, 0f);
-                    Vector3 p = anchor.position + Quaternion.Euler(0f, normal.y, 0f) * Vector3.forward * (spacing * ring);
+                    Vector3 angles = anchor.eulerAngles + new Vector3(0f, dir * 45f, 0f);
+                    Vector3 p = anchor.position + Quaternion.Euler(0f, angles.y, 0f) * Vector3.forward * (spacing * ring);
 
                     // Floor at the same height: enough room, not blocked, no clipping.
-                    if (!Support(p, out float shopHeight) || Mathf.Abs(shopHeight - level) > 0.05f)
+                    if (!Support(p, out float height) || Mathf.Abs(height - level) > 0.05f)
                     {
                         continue;
                     }

@@ -222,19 +222,19 @@ namespace TruckItemTerminal
                 // 0.7 is floor: the model is lifted by MountHeight, turned horizontally toward the
                 // camera, and given its pedestal. Any other face leaves the model where it was and
                 // blocks confirmation.
-                var horizontal = Mathf.Abs(hit.normal.y) < 0.4f;
-                placeValid = horizontal || hit.normal.y > 0.7f;
+                var wall = Mathf.Abs(hit.normal.y) < 0.4f;
+                placeValid = wall || hit.normal.y > 0.7f;
                 if (placeValid)
                 {
-                    if (!horizontal)
+                    if (!wall)
                     {
                         n = cam.transform.position - hit.point;
                         n.y = 0;
                         if (n.sqrMagnitude < 0.01f) n = Vector3.forward;
                     }
-                    root.transform.position = horizontal ? hit.point : hit.point + Vector3.up * MountHeight;
+                    root.transform.position = wall ? hit.point : hit.point + Vector3.up * MountHeight;
                     root.transform.rotation = Quaternion.LookRotation(n.normalized);
-                    pedestal.SetActive(!horizontal);
+                    pedestal.SetActive(!wall);
                 }
             }
             // Cancelling puts back the pose that was active before placing began.
