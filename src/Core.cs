@@ -75,7 +75,7 @@ namespace TruckItemTerminal {
 		/// Item type that FillUp and spawn-all skip, and that SpawnNow places on a big spot like a
 		/// cart.
 		/// </summary>
-		private const SemiFunc.itemType LargeItemType = (SemiFunc.itemType)14;
+		private const SemiFunc.itemType VehicleType = (SemiFunc.itemType)14;
 
 		/// <summary>
 		/// Generator seen on the last Tick; a different instance means a new scene, and the queue
@@ -169,7 +169,7 @@ namespace TruckItemTerminal {
 			Dictionary<string, int> live = CountLive();
 			foreach (KeyValuePair<string, int> pair in OwnedItems()) {
 				Item item = StatsManager.instance.itemDictionary[pair.Key];
-				if (item.itemType == LargeItemType) continue;
+				if (item.itemType == VehicleType) continue;
 				if (item.itemType == SemiFunc.itemType.cart && SemiFunc.RunIsLobby()) continue;
 				int wanted = Wanted(pair.Key, pair.Value);
 				for (int i = Value(live, pair.Key); i < wanted; i++) {
@@ -373,7 +373,7 @@ namespace TruckItemTerminal {
 		}
 
 		/// <summary>
-		/// With key null, every key except the large item type is handled. Amount caps pieces per
+		/// With key null, every key except the vehicle type is handled. Amount caps pieces per
 		/// key, not in total, and the missing count ignores the loadout. Example: owned 4, live 1,
 		/// amount 2 queues 2. Code 3 means nothing was queued; otherwise code 1 comes with the
 		/// count.
@@ -384,7 +384,7 @@ namespace TruckItemTerminal {
 			foreach (KeyValuePair<string, int> pair in OwnedItems()) {
 				if (key != null && pair.Key != key) continue;
 				Item item = StatsManager.instance.itemDictionary[pair.Key];
-				if (key == null && item.itemType == LargeItemType) continue;
+				if (key == null && item.itemType == VehicleType) continue;
 				int missing = pair.Value - Value(live, pair.Key);
 				for (int i = 0; i < missing && i < amount; i++) {
 					Enqueue(pair.Key, item);
@@ -511,16 +511,16 @@ namespace TruckItemTerminal {
 		}
 
 		/// <summary>
-		/// Carts and the large type go to a big spot turned to the truck's yaw. Pocket carts go to
+		/// Carts and the vehicle type go to a big spot turned to the truck's yaw. Pocket carts go to
 		/// the truck floor, as does everything else when cart preference is off or no cart spot is
 		/// free. Successful spawns go to fresh, so they count before the item manager lists them.
 		/// </summary>
 		private static void SpawnNow(Pending p) {
 			if (!p.Item) return;
 			SemiFunc.itemType type = p.Item.itemType;
-			bool big = type == SemiFunc.itemType.cart || type == LargeItemType;
+			bool big = type == SemiFunc.itemType.cart || type == VehicleType;
 			Vector3 position;
-			if (big) position = Truck.BigSpot(type == LargeItemType);
+			if (big) position = Truck.BigSpot(type == VehicleType);
 			else if (type == SemiFunc.itemType.pocket_cart
 				|| !Plugin.PreferCart.Value || !CartSpot(out position)) {
 				position = Truck.FloorSpot();

@@ -97,14 +97,14 @@ namespace TruckItemTerminal
             var center = Center;
             // The truck-volume test is enforced only when the center itself lies in a truck room,
             // so scenes without such a volume still get points.
-            var room = Inside(center + Vector3.up);
+            var inTruck = Inside(center + Vector3.up);
             // The bound of 2.11 absorbs float drift, giving 13 steps per axis from -2.1 to 2.1,
             // which is 169 samples.
             for (var dx = -2.1f; dx <= 2.11f; dx += 0.35f)
                 for (var dz = -2.1f; dz <= 2.11f; dz += 0.35f)
                 {
                     if (!Floor(center + new Vector3(dx, 0, dz), center.y, out var point)) continue;
-                    if (room && !Inside(point + Vector3.up)) continue;
+                    if (inTruck && !Inside(point + Vector3.up)) continue;
                     // This rejects spots without headroom or hidden from the center at 1 m height.
                     if (Physics.CheckSphere(point + Vector3.up * 0.4f, 0.25f, StaticMask, QueryTriggerInteraction.Ignore)) continue;
                     if (Physics.Linecast(center + Vector3.up, point + Vector3.up, StaticMask, QueryTriggerInteraction.Ignore)) continue;
@@ -170,7 +170,7 @@ namespace TruckItemTerminal
         {
             position = Vector3.zero; rotation = Quaternion.identity;
             var center = Center;
-            var room = Inside(center + Vector3.up);
+            var inTruck = Inside(center + Vector3.up);
             // Each ray origin is the center or one of up to 8 points one meter away at 45° steps,
             // kept only if nothing static lies between it and the center.
             var starts = new List<Vector3> { center };
@@ -199,7 +199,7 @@ namespace TruckItemTerminal
                     if (Mathf.Abs(hit.normal.y) > 0.15f) continue;
                     if (hit.collider.GetComponentInParent<TruckDoor>()) continue;
                     var n = new Vector3(hit.normal.x, 0, hit.normal.z).normalized;
-                    if (room && !Inside(hit.point + n * 0.4f)) continue;
+                    if (inTruck && !Inside(hit.point + n * 0.4f)) continue;
                     if (!Floor(hit.point + n * 0.6f, center.y, out _)) continue;
                     var penalty = 0f;
                     foreach (var o in objects)
