@@ -120,8 +120,8 @@ public class EquipmentTests : Game
     public void Spawn_and_store_need_a_level_or_the_lobby()
     {
         Run("buy Item Grenade Explosive 3", "shop");
-        Assert.Equal(new[] { 5, 0 }, Host.Handle(1, "Item Grenade Explosive", 1));
-        Assert.Equal(new[] { 5, 0 }, Host.Handle(4, null, 0));
+        Assert.Equal(new[] { Msg.WrongPlace, 0 }, Host.Handle(Op.Live, "Item Grenade Explosive", 1));
+        Assert.Equal(new[] { Msg.WrongPlace, 0 }, Host.Handle(Op.StowAll, null, 0));
     }
 
     [Fact]
@@ -178,7 +178,7 @@ public class EquipmentTests : Game
     public void Start_selection_of_an_item_not_owned_gives_code_3()
     {
         Run("level");
-        Assert.Equal(new[] { 3, 0 }, Host.Handle(2, "Item Gun Handgun", 1));
+        Assert.Equal(new[] { Msg.Nothing, 0 }, Host.Handle(Op.Target, "Item Gun Handgun", 1));
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public class NetTests : Game
         Run("look terminal", "key F", "wait 0.1");
         Assert.Contains("The host only allows viewing.", Labels());
         Run("click + 1", "wait 0.1");
-        Net.Send(2, Grenade, 2);
+        Net.Send(Op.Target, Grenade, 2);
         Run("wait 0.1");
         Assert.Equal("The host only allows viewing", Message());
         Assert.Equal(0, Plugin.Loadout.Get(Grenade));
@@ -52,7 +52,7 @@ public class NetTests : Game
         var before = Net.RemoteTime;
         NetworkedEvent.Without.Add(3);
         PhotonNetwork.LocalPlayer = new Player(3);
-        Net.Send(1, Grenade, 1);
+        Net.Send(Op.Live, Grenade, 1);
         PhotonNetwork.LocalPlayer = new Player(2);
         Run("wait 0.1");
         Assert.Equal(before, Net.RemoteTime);
